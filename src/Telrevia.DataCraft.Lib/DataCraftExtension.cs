@@ -1,0 +1,5 @@
+namespace Telrevia.DataCraft.Lib;
+
+public class DataCraftExtension
+{
+}

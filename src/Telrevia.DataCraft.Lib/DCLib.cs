@@ -329,7 +329,7 @@ public class DCLib
 
         return data!;
     }
-    private IEnumerable<DataCraftEventValue> GetValuesFromEnumerable(PropertyInfo property, object? list, string keyName)
+    internal IEnumerable<DataCraftEventValue> GetValuesFromEnumerable(PropertyInfo property, object? list, string keyName)
     {
         if (list == null)
             return Array.Empty<DataCraftEventValue>();

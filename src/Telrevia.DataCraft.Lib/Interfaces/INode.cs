@@ -1,0 +1,8 @@
+namespace Telrevia.DataCraft.Lib.Interfaces
+{
+    public interface INode
+    {
+        string AppIdentifier { get; set; }
+        string Id { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telrevia.DataCraft.Lib.Models
+{
+    public enum DataCraftScopes
+    {
+        Global,
+        Leaf,
+        User,
+        Unit
+    }
+}

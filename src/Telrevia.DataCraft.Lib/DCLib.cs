@@ -525,7 +525,7 @@ public class DCLib
 
     public object? GetValue(INode node, Type type, IEnumerable<NodeField> values, string propertyName)
     {
-        if (typeof(IDictionary).IsAssignableFrom(type) || typeof(IDictionary).IsAssignableFrom(type))
+        if (typeof(IDictionary).IsAssignableFrom(type))
         {
             var value = values.FirstOrDefault();
             return GetValue(node, type, value, propertyName);

@@ -196,7 +196,7 @@ public class DCLib
             {
                 var propertyKey = property.Name;
                 var propertyInfo = property;
-                var propertyValue = (object)node;
+                object propertyValue = node;
 
                 if (property.Name == "Scope")
                 {
@@ -234,19 +234,19 @@ public class DCLib
 
                 if (typeof(NodeReference).IsAssignableFrom(propertyInfo.PropertyType))
                 {
-                    var propertyValueRef = propertyInfo.GetValue(propertyValue);
+                    var propertyValueRef = (NodeReference?)propertyInfo.GetValue(propertyValue);
                     if (propertyValueRef is not null)
                     {
                         eventValues.Add(new DataCraftEventValue()
                         {
                             Key = propertyKey,
-                            Value = ((NodeReference)propertyValueRef).AppIdentifier,
+                            Value = propertyValueRef.AppIdentifier,
                             Type = "NodeRelation",
-                            Relation = ((NodeReference)propertyValueRef).Type,
+                            Relation = propertyValueRef.Type,
                             RelationValues = currentDepth < maxDepth
-                                ? GetNodeValues(propertyInfo, propertyValueRef!, maxDepth, currentDepth + 1)
+                                ? GetNodeValues(propertyInfo, propertyValueRef, maxDepth, currentDepth + 1)
                                 : null,
-                            ExtraProperties = ((NodeReference)propertyValueRef).ExtraProperties
+                            ExtraProperties = propertyValueRef.ExtraProperties
                         });
                     }
                 }
@@ -559,7 +559,7 @@ public class DCLib
                 LogHandler("Instantiating as Collection of type " + collectionType.FullName);
                 Array datalist = Array.CreateInstance(collectionType, eValues.Count());
                 Array.Copy(eValues.ToArray()!, datalist, eValues.Count());
-                return (ICollection)Activator.CreateInstance(type, new object[] { datalist })!;
+                return Activator.CreateInstance(type, new object[] { datalist })!;
             }
             else
             {

@@ -11,7 +11,7 @@ namespace Telrevia.DataCraft.Lib.Models
             {
                 if(String.IsNullOrEmpty(value.Value))
                     return null;
-                return (DataCraftJsonModel?)(T?)DCLib.Instance.DCJsonDeserializer(typeof(T), value.Value);
+                return (T?)DCLib.Instance.DCJsonDeserializer(typeof(T), value.Value);
             }
             catch
             {
